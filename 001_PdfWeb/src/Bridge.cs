@@ -539,6 +539,9 @@ namespace PdfWeb {
       void Compare(IShellItemX psi, uint hint, out int order);
     }
 
+    [ComImport, Guid("C0B4E2F3-BA21-4773-8DBA-335EC946EB8B")]
+    class FileSaveDialogCo { }
+
     // Returns the chosen path, null if the user cancelled, and throws when the
     // surface is unavailable so the caller can fall back to the classic dialog.
     static string ShellSave(IntPtr owner, string title, string folder, string name,

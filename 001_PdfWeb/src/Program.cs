@@ -193,7 +193,8 @@ namespace PdfWeb
                     // the per-extension ProgId is offered; the value name is what counts, so the
                     // data is empty with kind None.
                     owp.DeleteValue(Info.ProgId, false);
-                    owp.SetValue(Info.ProgOf(ext), new byte[0], Microsoft.Win32.RegistryValueKind.None);
+                    // Mono's registry has no kind None, so there the empty value is Binary.
+                    owp.SetValue(Info.ProgOf(ext), new byte[0], Type.GetType("Mono.Runtime") != null ? Microsoft.Win32.RegistryValueKind.Binary : Microsoft.Win32.RegistryValueKind.None);
                 }
                 finally { if (owp != null) owp.Dispose(); }
             }

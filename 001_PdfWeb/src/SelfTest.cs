@@ -52,7 +52,7 @@ namespace PdfWeb {
           string last = "null"; for (int i = 0; i < sec * 4; i++) { last = await web.ExecuteScriptAsync(expr); if (last != "null" && last != "false" && last != "\"\"") break; await Task.Delay(250); }
           return last;
         };
-        await b.Start(offline: false, engineFirst: true);
+        await b.Start(false);
         // Waits up to 60 seconds for at least one canvas to appear.
         log.Add("open: " + await until("(()=>{const c=document.querySelectorAll('canvas').length;return c?('canvas '+c+' / '+document.title):false})()", 60));
         await Task.Delay(1500); await Capture(web, Path.Combine(outDir, "open.png"));
@@ -97,7 +97,7 @@ namespace PdfWeb {
         log.Add("recent-home: " + await until("window.__rh||false", 10));
         await Capture(web, Path.Combine(outDir, "recent.png"));
         // 업데이트: 주소가 환경 변수로 주어지면 확인을 돌리고, 준비된 버전이 있으면 알림 카드가 뜨는지 본다
-        if (Environment.GetEnvironmentVariable("WELVEZA_UPDATE_URL") != null) {
+        if (Environment.GetEnvironmentVariable("GABYEOUN_UPDATE_URL") != null) {
           // The check runs on a pool thread so the UI thread stays free, and a failure is logged
           // instead of stopping the test.
           try { log.Add("update: " + await Task.Run(() => Updater.Check())); }

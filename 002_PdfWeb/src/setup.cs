@@ -105,7 +105,8 @@ namespace PdfWeb {
                     // Drops the shared ProgId from this extension's Open with list and adds the
                     // per-extension class as an empty value of kind None. DeleteValue with false
                     // does not throw when the old value is absent.
-                    try { w.DeleteValue(Info.ProgId, false); w.SetValue(Info.ProgOf(ext), new byte[0], RegistryValueKind.None); }
+                    // Mono's registry has no kind None, so there the empty value is Binary.
+                    try { w.DeleteValue(Info.ProgId, false); w.SetValue(Info.ProgOf(ext), new byte[0], Type.GetType("Mono.Runtime") != null ? RegistryValueKind.Binary : RegistryValueKind.None); }
                     finally { if (w != null) w.Dispose(); }
                 }
             }
@@ -398,11 +399,11 @@ namespace PdfWeb {
                 int n = 0, N = zip.Entries.Count;
                 foreach (System.IO.Compression.ZipArchiveEntry e in zip.Entries) {
                     n++;
-                    // Zip names use '/', so they are turned into Windows separators and
+                    // Zip names use '/', so they are turned into the system's separators and
                     // normalised. A name such as ../x resolves outside dir and fails the check
                     // below.
-                    string outPath = Path.GetFullPath(Path.Combine(dir, e.FullName.Replace('/', '\\')));
-                    if (!outPath.StartsWith(dir + "\\", StringComparison.OrdinalIgnoreCase)) continue; // 밖으로 새는 묶음은 무시
+                    string outPath = Path.GetFullPath(Path.Combine(dir, e.FullName.Replace('/', Path.DirectorySeparatorChar)));
+                    if (!outPath.StartsWith(dir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) continue; // 밖으로 새는 묶음은 무시
                     // Names ending in '/' are folder entries with no data.
                     if (e.FullName.EndsWith("/")) { Directory.CreateDirectory(outPath); continue; }
                     Directory.CreateDirectory(Path.GetDirectoryName(outPath));

@@ -1,0 +1,75 @@
+// Test helpers: one long-lived WinForms thread that every test's UI work runs on, a temp data
+// folder for the whole run, and child processes of the built programs.
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Runtime.ExceptionServices;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PdfWeb.Tests {
+  static class Ui {
+    static readonly SynchronizationContext ctx;
+    public static readonly string Temp = Path.Combine(Path.GetTempPath(), "gb-tests-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+    public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
+
+    static Ui() {
+      // Nothing real is touched: the per-user data folder lives in a temp folder.
+      Directory.CreateDirectory(Temp);
+      Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Temp, "data"));
+      Environment.SetEnvironmentVariable("GABYEOUN_NO_UPDATE", "1");
+      var ready = new ManualResetEventSlim();
+      SynchronizationContext c = null;
+      var t = new Thread(() => {
+        using (new Control()) { }
+        c = SynchronizationContext.Current;
+        ready.Set();
+        Application.Run();
+      }) { IsBackground = true };
+      t.SetApartmentState(ApartmentState.STA);
+      t.Start();
+      ready.Wait();
+      ctx = c;
+    }
+
+    // Runs body on the UI thread and waits for it, rethrowing its failure.
+    public static void Run(Func<Task> body, int sec = 120) {
+      var done = new TaskCompletionSource<bool>();
+      ctx.Post(async _ => {
+        try { await body(); done.SetResult(true); } catch (Exception ex) { done.SetException(ex); }
+      }, null);
+      if (!done.Task.Wait(sec * 1000)) throw new TimeoutException("UI work did not finish in " + sec + " s");
+      if (done.Task.Exception != null) ExceptionDispatchInfo.Capture(done.Task.Exception.InnerException).Throw();
+    }
+
+    // Polls until cond holds, failing after sec seconds.
+    public static async Task Until(Func<bool> cond, int sec = 30, string what = "condition") {
+      for (var t = DateTime.Now; !cond(); await Task.Delay(100))
+        if ((DateTime.Now - t).TotalSeconds > sec) throw new TimeoutException(what);
+    }
+
+    public static string Dir(string name) {
+      var d = Path.Combine(Temp, name + "-" + Guid.NewGuid().ToString("N").Substring(0, 6));
+      Directory.CreateDirectory(d);
+      return d;
+    }
+
+    // Runs a built program under Mono with its per-user folders in home; returns the exit code.
+    public static int Exec(string exe, string args, string home, int sec = 120) {
+      var psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + args) { UseShellExecute = false };
+      psi.EnvironmentVariables["HOME"] = home;
+      psi.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(home, "data");
+      psi.EnvironmentVariables["PATH"] = Path.Combine(Root, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
+      using (var p = Process.Start(psi)) {
+        if (!p.WaitForExit(sec * 1000)) { p.Kill(); throw new TimeoutException(exe + " " + args); }
+        return p.ExitCode;
+      }
+    }
+    public static string Viewer { get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GabyeounPDF.exe"); } }
+    public static string Installer { get { return Path.Combine(Root, "002_PdfWeb/bin/Debug/net48/GabyeounPDF-Setup.exe"); } }
+  }
+}
