@@ -230,6 +230,9 @@ namespace PdfWeb {
             cur = new Bridge(view.CoreWebView2, env, this, open ?? files);
             cur.UpdDraft = UpdDraft; UpdDraft = null;
             cur.TitleChanged += n => { this.Text = n + " - 가벼운 PDF"; };
+            // 화면이 그린 창 아이콘(PNG 데이터 URL)과 바탕색을 창에도 입힌다
+            cur.IconsChanged += d => { object u; if (d.TryGetValue("32", out u) || d.TryGetValue("16", out u)) try { var s = (string)u; using (var b = new Bitmap(new MemoryStream(Convert.FromBase64String(s.Substring(s.IndexOf(',') + 1))))) Icon = Icon.FromHandle(b.GetHicon()); } catch {} };
+            cur.ThemeChanged += (bg, fg) => { try { BackColor = ColorTranslator.FromHtml(bg); view.DefaultBackgroundColor = BackColor; } catch {} };
             // WebView 프로세스가 죽으면 되살린다
             view.CoreWebView2.ProcessFailed += (s2, pe) => BeginInvoke(new Action(() => Recover(pe.ProcessFailedKind)));
             // Setting PDFWEB_DEVTOOLS to "1" turns on developer tools. The second argument is
