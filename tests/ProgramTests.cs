@@ -18,11 +18,23 @@ namespace PdfWeb.Tests {
         return s.IndexOf("gabyeoun", StringComparison.OrdinalIgnoreCase) >= 0 || s.Contains(Info.AppName);
       }).ToArray();
     }
-    // Pid of the running process whose command line ends with tail, or 0.
-    static int Proc(string tail) {
+    // Pid of a running process whose command line (words joined by spaces) matches, or 0.
+    internal static int Pid(Func<string, bool> match) {
       foreach (var d in Directory.GetDirectories("/proc"))
-        try { if (File.ReadAllText(d + "/cmdline").Replace('\0', ' ').TrimEnd().EndsWith(tail)) return int.Parse(Path.GetFileName(d)); } catch { }
+        try { if (match(File.ReadAllText(d + "/cmdline").Replace('\0', ' '))) return int.Parse(Path.GetFileName(d)); } catch { }
       return 0;
+    }
+    // Kills a process and its descendants (a viewer and its Chromium).
+    static void KillTree(int pid) {
+      foreach (var d in Directory.GetDirectories("/proc"))
+        try { if (File.ReadAllText(d + "/stat").Split(')')[1].Split(' ')[2] == pid.ToString()) KillTree(int.Parse(Path.GetFileName(d))); } catch { }
+      try { Process.GetProcessById(pid).Kill(); } catch { }
+    }
+    // Runs the viewer with TMPDIR set to tmp, where test mode keeps its browser profile.
+    static int Viewer(string args, string home, string tmp, int sec) {
+      var old = Environment.GetEnvironmentVariable("TMPDIR");
+      Environment.SetEnvironmentVariable("TMPDIR", tmp);
+      try { return Ui.Exec(Ui.Viewer, args, home, sec); } finally { Environment.SetEnvironmentVariable("TMPDIR", old); }
     }
     static void Wait(Func<bool> cond, int sec) { for (var t = DateTime.Now; !cond() && (DateTime.Now - t).TotalSeconds < sec; ) Thread.Sleep(100); }
 
@@ -80,9 +92,35 @@ namespace PdfWeb.Tests {
       Assert.False(File.Exists(list));
       // The missing file and the bare draft are dropped.
       int pid = 0;
-      Wait(() => (pid = Proc(exe + " --after-update " + pdf + " --draft=k1")) != 0, 10);
+      Wait(() => (pid = Pid(c => c.EndsWith(exe + " --after-update " + pdf + " --draft=k1 "))) != 0, 10);
       Assert.NotEqual(0, pid);
-      Process.GetProcessById(pid).Kill();
+      KillTree(pid);
+    }
+
+    [Fact]
+    public void SelfTestWritesItsReportAndScreenshots() {
+      var h = Ui.Dir("self");
+      string pdf = Path.Combine(h, "a.pdf"), outDir = Path.Combine(h, "out");
+      File.WriteAllText(pdf, "%PDF-1.4");
+      Assert.Equal(0, Viewer("--selftest \"" + pdf + "\" \"" + outDir + "\"", h, h, 300));
+      // The page's download landed in OUTDIR; the tools of the real web app are absent.
+      Assert.Contains("save: PDF웹 시험", File.ReadAllText(Path.Combine(outDir, "selftest.txt")));
+      Assert.True(File.Exists(Path.Combine(outDir, "open.png")));
+      Assert.True(Directory.Exists(Path.Combine(h, "GabyeounPDF-test/WebView2")));
+    }
+
+    [Fact]
+    public void UiShotIsANormalLaunchOnATempProfile() {
+      var h = Ui.Dir("uishot");
+      var run = System.Threading.Tasks.Task.Run(() => Viewer("--uishot", h, h, 120));
+      var profile = Path.Combine(h, "GabyeounPDF-test/WebView2");
+      Wait(() => Pid(c => c.Contains("--user-data-dir=" + profile + " ")) != 0, 60);
+      var pid = Pid(c => c.EndsWith(Ui.Viewer + " --uishot "));
+      Assert.NotEqual(0, pid);   // still running: a normal launch
+      KillTree(pid);
+      run.Wait();
+      Assert.True(Directory.Exists(profile));
+      Assert.False(Directory.Exists(Path.Combine(Data(h), "WebView2")));
     }
   }
 }
