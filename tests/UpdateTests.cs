@@ -10,6 +10,8 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.WinForms;
 using Xunit;
 
 namespace PdfWeb.Tests {
@@ -89,21 +91,48 @@ namespace PdfWeb.Tests {
     string Dry() { var p = Path.Combine(dir, "dry.txt"); return File.Exists(p) ? File.ReadAllText(p) : ""; }
     static void Install() { Ui.Run(async () => { Updater.Choose("install"); await Task.Yield(); }); }
 
+    static CoreWebView2 Core(AppForm f) { return f.Controls.OfType<WebView2>().First().CoreWebView2; }
+
+    // Evaluates a page expression until it gives want (JSON), failing after 30 s.
+    static async Task Page(AppForm f, string js, string want) {
+      string got = null;
+      for (var t = DateTime.Now; (DateTime.Now - t).TotalSeconds < 30; await Task.Delay(200))
+        if ((got = await Core(f).ExecuteScriptAsync(js)) == want) return;
+      Assert.Equal(want, got);
+    }
+
+    // A window on files whose page is up; body runs, then the window is closed if still open.
+    static void With(List<string> files, Func<AppForm, Task> body) {
+      // Under the test host the exe's own folder is the SDK's: the viewer's web folder is the one beside the tests.
+      _ = WebFolder.Version;   // Pick as at start
+      typeof(WebFolder).GetField("dir", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "web"));
+      Ui.Run(async () => {
+        var f = new AppForm(files); f.Show();
+        try { await Ui.Until(() => f.Cur != null && f.Cur.PageReady, 60, "page ready"); await body(f); }
+        finally { if (!f.IsDisposed) { f.Close(); await Ui.Until(() => f.IsDisposed, 30, "closed"); } }
+      });
+    }
+
     [Fact]
-    public void NewerWebBundleIsFetchedVerifiedThenUnpackedAndRelaunchedAndPicked() {
+    public void NewerWebBundleIsFetchedShownInstalledAndPickedWithTheDocumentReopened() {
       var zip = Bundle("2.1", "1.0");
       Manifest("1.0", null, "2.1", "1.0", Entry("w.zip", zip));
       Directory.CreateDirectory(Upd("")); File.WriteAllText(Upd("old.part"), "x");
-      Assert.Equal("받음 화면 묶음 2.1", Updater.Check());
-      Assert.Equal(zip, File.ReadAllBytes(Upd("GabyeounPDF-web-2.1.zip")));
-      Assert.False(File.Exists(Upd("old.part")));
-      Assert.Equal("받음 화면 묶음 2.1", Updater.Check());          // a verified file is not downloaded again
-      Assert.Equal(1, hits.Count(h => h == "w.zip"));
-      Assert.Equal("2.1", Updater.ReadyVersion);
-
-      var pdf = Path.Combine(dir, "a.pdf"); File.WriteAllText(pdf, "%PDF");
-      Updater.Remember(pdf);
-      Install();
+      var pdf = Path.Combine(dir, "a.pdf"); File.WriteAllText(pdf, "%PDF-1.4");
+      string card = "document.getElementById('gb-update').shadowRoot.querySelector";
+      With(new List<string> { pdf }, async f => {
+        Environment.SetEnvironmentVariable("GABYEOUN_NO_UPDATE", null);
+        Updater.Start();
+        Environment.SetEnvironmentVariable("GABYEOUN_NO_UPDATE", "1");
+        await Page(f, card + "('b').textContent", "\"새 버전 2.1 (2027.01.02)\"");
+        Assert.Equal("받음 화면 묶음 2.1", Updater.LastCheck);
+        Assert.Equal(zip, File.ReadAllBytes(Upd("GabyeounPDF-web-2.1.zip")));
+        Assert.False(File.Exists(Upd("old.part")));
+        Assert.Equal("받음 화면 묶음 2.1", Updater.Check());          // a verified file is not downloaded again
+        Assert.Equal(1, hits.Count(h => h == "w.zip"));
+        await Core(f).ExecuteScriptAsync(card + "('button').click()");   // 설치
+        await Ui.Until(() => f.IsDisposed, 60, "window closed");
+      });
       Updater.ApplyOnExit();
       Assert.Equal("화면 묶음: 풂 2.1\n다시 켬: GabyeounPDF.exe --after-update\n다시 열 문서: " + pdf + "\n", Dry());
       Assert.True(File.Exists(Path.Combine(dir, "web", "2.1", "ok.txt")));
@@ -111,6 +140,25 @@ namespace PdfWeb.Tests {
       Assert.Equal(Path.Combine(dir, "web", "2.1"), WebFolder.Dir);
       Assert.Equal("2.1", WebFolder.Version);
       Assert.Equal(new List<string> { pdf }, Updater.TakeReopen());
+    }
+
+    [Fact]
+    public void ReportReachesTheSiteWithVersionAndKindAndThePageGetsItsAnswer() {
+      var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); string down = "http://" + l.LocalEndpoint + "/api/report"; l.Stop();
+      With(new List<string>(), async f => {
+        Func<string, string, Task> report = async (to, want) => {
+          Environment.SetEnvironmentVariable("GABYEOUN_REPORT_URL", to);
+          await Core(f).ExecuteScriptAsync("window.__r=null;PDFWEB_LITE.report({message:'문제'}).then(r=>window.__r=r)");
+          await Page(f, "window.__r", want);
+        };
+        await report(url + "api/report", "{\"ok\":true,\"code\":200}");
+        await report(url + "api/none", "{\"ok\":false,\"code\":404}");
+        await report(down, "{\"ok\":false,\"code\":0}");
+      });
+      var got = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(reports.Single());
+      Assert.Equal("문제", got["message"]);
+      Assert.Equal(WebFolder.Version, got["version"]);
+      Assert.Equal("desktop", got["kind"]);
     }
 
     [Fact]
