@@ -13,16 +13,19 @@ namespace PdfWeb {
         readonly CheckBox desktop = new CheckBox { Text = "바탕화면에 바로 가기 만들기", Checked = true, AutoSize = true, Font = Info.UiFont(10.5f), ForeColor = Ink };
         readonly UiProgress progress = new UiProgress { Visible = false };
         readonly Label status = Text("", true);
-        readonly UiButton cancel = new UiButton("취소", false) { DialogResult = DialogResult.Cancel };
+        readonly UiButton cancel = new UiButton("취소", false);
         readonly UiButton install = new UiButton("설치", true);
-        readonly UiButton close = new UiButton("닫기", true) { DialogResult = DialogResult.OK, Visible = false };
+        readonly UiButton close = new UiButton("닫기", true) { Visible = false };
         readonly UiButton defaults = new UiButton("기본 앱으로 설정", false) { Visible = false };
 
         public SetupForm() : base(Info.AppName + " 설치") {
-            Label note = Text(Setup.WebView2Version() == null ? "이 프로그램은 Microsoft Edge WebView2 런타임이 있어야 화면을 보여 줍니다." : "", true);
+            Label note = Text(Setup.WebView2Version() == null ? "Microsoft Edge WebView2 런타임이 있어야 화면을 볼 수 있습니다." : "", true);
             AcceptButton = install;
             CancelButton = cancel;
             install.Click += OnInstall;
+            // Application.Run shows this window modeless, where a button's DialogResult does not close it.
+            cancel.Click += delegate { Close(); };
+            close.Click += delegate { Close(); };
             defaults.Click += delegate { Registration.OpenDefaultAppsSettings(); };
             SetContent(new Control[] { Text(Info.Description), Text(Info.InstallDir, true), desktop, note, progress, status },
                 defaults, new UiButton[] { cancel, install, close });
