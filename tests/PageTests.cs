@@ -13,6 +13,13 @@ using Xunit;
 
 namespace PdfWeb.Tests {
   public class PageTests {
+    // The test host is not GabyeounPDF.exe, so WebFolder would look beside it: point it at the page
+    // copied beside the tests.
+    static PageTests() {
+      var _ = WebFolder.Dir;
+      typeof(WebFolder).GetField("dir", BindingFlags.NonPublic | BindingFlags.Static)
+        .SetValue(null, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "web"));
+    }
     static string Doc(string dir, string name, string text) {
       var p = Path.Combine(dir, name); File.WriteAllText(p, text); return p;
     }
@@ -40,8 +47,10 @@ namespace PdfWeb.Tests {
     // Evaluates a page expression until it gives want, failing after 30 s.
     static async Task Expect(AppForm f, string js, object want) {
       object got = null;
-      for (var t = DateTime.Now; (DateTime.Now - t).TotalSeconds < 30; await Task.Delay(200))
-        if (Equals(got = new JavaScriptSerializer().DeserializeObject(await Core(f).ExecuteScriptAsync(js)), want)) return;
+      for (var t = DateTime.Now; (DateTime.Now - t).TotalSeconds < 30; await Task.Delay(200)) {
+        var r = await Core(f).ExecuteScriptAsync(js);   // Mono's serializer refuses a bare null
+        if (Equals(got = r == "null" ? null : new JavaScriptSerializer().DeserializeObject(r), want)) return;
+      }
       Assert.Equal(want, got);
     }
 
