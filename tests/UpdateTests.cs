@@ -22,6 +22,7 @@ namespace PdfWeb.Tests {
     readonly Dictionary<string, byte[]> files = new Dictionary<string, byte[]>();
     readonly List<string> hits = new List<string>(), reports = new List<string>();
     readonly string url;
+    readonly object[] was = Fields(typeof(WebFolder)).Select(f => f.GetValue(null)).ToArray();   // other tests' pick
 
     public UpdateTests() {
       Environment.SetEnvironmentVariable("GABYEOUN_UPDATE_TESTDIR", dir);
@@ -53,13 +54,18 @@ namespace PdfWeb.Tests {
       Environment.SetEnvironmentVariable("GABYEOUN_UPDATE_TESTDIR", null);
       Environment.SetEnvironmentVariable("GABYEOUN_UPDATE_DRYRUN", null);
       Reset();
+      var w = Fields(typeof(WebFolder));
+      for (int i = 0; i < w.Length; i++) w[i].SetValue(null, was[i]);
+    }
+
+    static FieldInfo[] Fields(Type t) {
+      return t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Where(f => !f.IsInitOnly && !f.IsLiteral).ToArray();
     }
 
     // The process-wide state of Updater and WebFolder, as a fresh start has it.
     static void Reset() {
-      foreach (var t in new[] { typeof(Updater), typeof(WebFolder) })
-        foreach (var f in t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
-          if (!f.IsInitOnly && !f.IsLiteral) f.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
+      foreach (var f in Fields(typeof(Updater)).Concat(Fields(typeof(WebFolder))))
+        f.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
       ((List<string>)typeof(Updater).GetField("reopen", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
     }
 
