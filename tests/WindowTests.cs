@@ -190,6 +190,8 @@ namespace PdfWeb.Tests {
           await Js(f, "window.open('https://app.pdf.example/index.html?w=2')");
           await Ui.Until(() => (g = Application.OpenForms.OfType<AppForm>().FirstOrDefault(x => x != f && x.Cur != null && x.Cur.PageReady)) != null, 30, "popup window");
           Assert.Equal("\"https://app.pdf.example/index.html?w=2\"", await Js(g, "location.href"));
+          var env = typeof(Bridge).GetField("env", BindingFlags.NonPublic | BindingFlags.Instance);
+          Assert.Same(env.GetValue(f.Cur), env.GetValue(g.Cur));
         } finally { if (g != null) await Shut(g); await Shut(f); }
       });
     }
