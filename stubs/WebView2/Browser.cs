@@ -32,11 +32,13 @@ namespace Microsoft.Web.WebView2.Core {
     public readonly string DownloadDir;
 
     static Browser() {
-      // Chromium must not outlive the program.
-      AppDomain.CurrentDomain.ProcessExit += delegate {
+      // Chromium must not outlive the program (nor the app domain, as under a test runner).
+      EventHandler end = delegate {
         quitting = true;
         lock (procs) foreach (var p in procs) try { p.Kill(); } catch { }
       };
+      AppDomain.CurrentDomain.ProcessExit += end;
+      AppDomain.CurrentDomain.DomainUnload += end;
     }
 
     Browser(Process proc, string dataDir) {
