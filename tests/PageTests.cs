@@ -13,17 +13,9 @@ using Xunit;
 
 namespace PdfWeb.Tests {
   public class PageTests {
-    // The test host is not GabyeounPDF.exe, so WebFolder would look beside it: point it at the page
-    // copied beside the tests.
-    static PageTests() {
-      var _ = WebFolder.Dir;
-      typeof(WebFolder).GetField("dir", BindingFlags.NonPublic | BindingFlags.Static)
-        .SetValue(null, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "web"));
-    }
     static string Doc(string dir, string name, string text) {
       var p = Path.Combine(dir, name); File.WriteAllText(p, text); return p;
     }
-    static CoreWebView2 Core(AppForm f) { return f.Controls.OfType<WebView2>().First().CoreWebView2; }
 
     // Opens a window on files, runs body once its page is up, and closes it (dropping the page's
     // document first, so a failed test never waits on a save prompt).
@@ -36,7 +28,7 @@ namespace PdfWeb.Tests {
           await body(f);
         } finally {
           if (!f.IsDisposed) {
-            try { await Core(f).ExecuteScriptAsync("window.__liteDoc=null"); } catch { }
+            try { await Ui.Core(f).ExecuteScriptAsync("window.__liteDoc=null"); } catch { }
             f.Close();
             await Ui.Until(() => f.IsDisposed, 30, "window closed");
           }
@@ -48,7 +40,7 @@ namespace PdfWeb.Tests {
     static async Task Expect(AppForm f, string js, object want) {
       object got = null;
       for (var t = DateTime.Now; (DateTime.Now - t).TotalSeconds < 30; await Task.Delay(200)) {
-        var r = await Core(f).ExecuteScriptAsync(js);   // Mono's serializer refuses a bare null
+        var r = await Ui.Core(f).ExecuteScriptAsync(js);   // Mono's serializer refuses a bare null
         if (Equals(got = r == "null" ? null : new JavaScriptSerializer().DeserializeObject(r), want)) return;
       }
       Assert.Equal(want, got);
@@ -69,7 +61,7 @@ namespace PdfWeb.Tests {
       var d = Ui.Dir("title");
       With(new[] { Doc(d, "a.pdf", "%PDF-1.4"), Doc(d, "notes.txt", "x") }, async f => {
         await Ui.Until(() => f.Text == "notes.txt - 가벼운 PDF", 30, "caption from the page");
-        await Core(f).ExecuteScriptAsync("document.title='새 제목'");
+        await Ui.Core(f).ExecuteScriptAsync("document.title='새 제목'");
         await Ui.Until(() => f.Text == "새 제목 - 가벼운 PDF", 30, "caption follows");
         Assert.Equal(ColorTranslator.FromHtml("#eef1f6").ToArgb(), f.BackColor.ToArgb());
         Assert.Equal(Color.FromArgb(0x0a, 0x66, 0xd8).ToArgb(), f.Icon.ToBitmap().GetPixel(2, 2).ToArgb());
@@ -82,7 +74,7 @@ namespace PdfWeb.Tests {
       With(new[] { notes }, async f => {
         await Expect(f, "$('text').value", "old");
         // Edited, then Ctrl+S as AppForm's close prompt sends it.
-        await Core(f).ExecuteScriptAsync("$('text').value='새 내용';$('text').dispatchEvent(new Event('input'));" +
+        await Ui.Core(f).ExecuteScriptAsync("$('text').value='새 내용';$('text').dispatchEvent(new Event('input'));" +
           "$('text').dispatchEvent(new KeyboardEvent('keydown',{key:'s',code:'KeyS',ctrlKey:true,bubbles:true}))");
         await Ui.Until(() => File.ReadAllText(notes) == "새 내용", 30, "saved back");
         await Expect(f, "__liteDoc.isClean()", true);
@@ -95,7 +87,7 @@ namespace PdfWeb.Tests {
       With(new[] { Doc(d, "notes.txt", "x") }, async f => {
         await Expect(f, "$('text').value", "x");
         Directory.Delete(d, true);
-        await Core(f).ExecuteScriptAsync("doc.handle.createWritable().then(async w=>{await w.write('y');await w.close();return 'ok'})" +
+        await Ui.Core(f).ExecuteScriptAsync("doc.handle.createWritable().then(async w=>{await w.write('y');await w.close();return 'ok'})" +
           ".catch(e=>e.name).then(r=>window.__r=r)");
         await Expect(f, "window.__r", "NoModificationAllowedError");
       });
@@ -107,7 +99,7 @@ namespace PdfWeb.Tests {
       With(new[] { Doc(Ui.Dir("src"), "notes.txt", "내용") }, async f => {
         await Expect(f, "$('text').value", "내용");
         f.Cur.AutoSaveDir = to;
-        await Core(f).ExecuteScriptAsync("$('saveAs').click()");
+        await Ui.Core(f).ExecuteScriptAsync("$('saveAs').click()");
         var p = Path.Combine(to, "notes.txt");
         await Ui.Until(() => File.Exists(p) && File.ReadAllText(p) == "내용", 30, "saved as");
         await Expect(f, "doc.handle.path", p);
@@ -120,7 +112,7 @@ namespace PdfWeb.Tests {
       string a = Doc(d, "a.txt", "가"), b = Doc(d, "b.txt", "나"), asked = null;
       With(new string[0], async f => {
         f.Cur.AutoPick = (accept, multi) => { asked = accept + " " + multi; return new[] { a, b }; };
-        await Core(f).ExecuteScriptAsync("$('pick').accept='.txt';$('pick').multiple=true;$('open').click()");
+        await Ui.Core(f).ExecuteScriptAsync("$('pick').accept='.txt';$('pick').multiple=true;$('open').click()");
         await Expect(f, "[...$('pick').files].map(x=>x.name+':'+x.size).join(' ')", "a.txt:3 b.txt:3");
         await Expect(f, "$('text').value", "가");
         Assert.Equal(".txt True", asked);
@@ -132,9 +124,9 @@ namespace PdfWeb.Tests {
       var d = Ui.Dir("path");
       string p = Doc(d, "p.txt", "경로"), missing = Path.Combine(d, "없음.txt");
       With(new string[0], async f => {
-        await Core(f).ExecuteScriptAsync("PDFWEB_LITE.openPath(" + new JavaScriptSerializer().Serialize(p) + ")");
+        await Ui.Core(f).ExecuteScriptAsync("PDFWEB_LITE.openPath(" + new JavaScriptSerializer().Serialize(p) + ")");
         await Expect(f, "$('text').value", "경로");
-        await Core(f).ExecuteScriptAsync("PDFWEB_LITE.openPath(" + new JavaScriptSerializer().Serialize(missing) + ")");
+        await Ui.Core(f).ExecuteScriptAsync("PDFWEB_LITE.openPath(" + new JavaScriptSerializer().Serialize(missing) + ")");
         await Expect(f, "$('status').textContent", "열 수 없습니다: " + missing);
         Assert.Equal(p, f.Cur.LastFile);
       });
@@ -151,14 +143,14 @@ namespace PdfWeb.Tests {
           Updater.ReadyVersion = "9.9.9";
           f.Cur.PostJson(Updater.Notice("9.9.9", "2030.01.01"));
           await Expect(f, card + "?.shadowRoot.textContent.includes('새 버전 9.9.9 (2030.01.01)')", true);
-          await Core(f).ExecuteScriptAsync(card + ".shadowRoot.querySelector('[data-a=skip]').click()");
+          await Ui.Core(f).ExecuteScriptAsync(card + ".shadowRoot.querySelector('[data-a=skip]').click()");
           await Ui.Until(() => File.Exists(skipFile) && File.ReadAllText(skipFile) == "9.9.9", 30, "skip remembered");
           await Expect(f, card + "===null", true);
           // With an installer ready, 설치 starts the install: every window closes.
           set("ready", skipFile);
           f.Cur.PostJson(Updater.Notice("9.9.9", ""));
           await Expect(f, card + "!==null", true);
-          await Core(f).ExecuteScriptAsync(card + ".shadowRoot.querySelector('[data-a=install]').click()");
+          await Ui.Core(f).ExecuteScriptAsync(card + ".shadowRoot.querySelector('[data-a=install]').click()");
           await Ui.Until(() => f.IsDisposed, 30, "windows closed for the install");
           Assert.True(Updater.Relaunching);
         });

@@ -3,10 +3,14 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.WinForms;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -34,7 +38,19 @@ namespace PdfWeb.Tests {
       t.Start();
       ready.Wait();
       ctx = c;
+      WebBesideTests();
     }
+
+    // The test host is not GabyeounPDF.exe, so WebFolder would look beside it: point its pick at
+    // the page copied beside the tests.
+    public static void WebBesideTests() {
+      var _ = WebFolder.Dir;
+      typeof(WebFolder).GetField("dir", BindingFlags.NonPublic | BindingFlags.Static)
+        .SetValue(null, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "web"));
+    }
+
+    // The core of a window's WebView2 control.
+    public static CoreWebView2 Core(AppForm f) { return f.Controls.OfType<WebView2>().First().CoreWebView2; }
 
     // Runs body on the UI thread and waits for it, rethrowing its failure.
     public static void Run(Func<Task> body, int sec = 120) {

@@ -97,21 +97,18 @@ namespace PdfWeb.Tests {
     string Dry() { var p = Path.Combine(dir, "dry.txt"); return File.Exists(p) ? File.ReadAllText(p) : ""; }
     static void Install() { Ui.Run(async () => { Updater.Choose("install"); await Task.Yield(); }); }
 
-    static CoreWebView2 Core(AppForm f) { return f.Controls.OfType<WebView2>().First().CoreWebView2; }
 
     // Evaluates a page expression until it gives want (JSON), failing after 30 s.
     static async Task Page(AppForm f, string js, string want) {
       string got = null;
       for (var t = DateTime.Now; (DateTime.Now - t).TotalSeconds < 30; await Task.Delay(200))
-        if ((got = await Core(f).ExecuteScriptAsync(js)) == want) return;
+        if ((got = await Ui.Core(f).ExecuteScriptAsync(js)) == want) return;
       Assert.Equal(want, got);
     }
 
     // A window on files whose page is up; body runs, then the window is closed if still open.
     static void With(List<string> files, Func<AppForm, Task> body) {
-      // Under the test host the exe's own folder is the SDK's: the viewer's web folder is the one beside the tests.
-      _ = WebFolder.Version;   // Pick as at start
-      typeof(WebFolder).GetField("dir", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "web"));
+      Ui.WebBesideTests();   // Pick as at start, over the page beside the tests
       Ui.Run(async () => {
         var f = new AppForm(files); f.Show();
         try { await Ui.Until(() => f.Cur != null && f.Cur.PageReady, 60, "page ready"); await body(f); }
@@ -136,7 +133,7 @@ namespace PdfWeb.Tests {
         Assert.False(File.Exists(Upd("old.part")));
         Assert.Equal("받음 화면 묶음 2.1", Updater.Check());          // a verified file is not downloaded again
         Assert.Equal(1, hits.Count(h => h == "w.zip"));
-        await Core(f).ExecuteScriptAsync(card + "('button').click()");   // 설치
+        await Ui.Core(f).ExecuteScriptAsync(card + "('button').click()");   // 설치
         await Ui.Until(() => f.IsDisposed, 60, "window closed");
       });
       Updater.ApplyOnExit();
@@ -154,7 +151,7 @@ namespace PdfWeb.Tests {
       With(new List<string>(), async f => {
         Func<string, string, Task> report = async (to, want) => {
           Environment.SetEnvironmentVariable("GABYEOUN_REPORT_URL", to);
-          await Core(f).ExecuteScriptAsync("window.__r=null;PDFWEB_LITE.report({message:'문제'}).then(r=>window.__r=r)");
+          await Ui.Core(f).ExecuteScriptAsync("window.__r=null;PDFWEB_LITE.report({message:'문제'}).then(r=>window.__r=r)");
           await Page(f, "window.__r", want);
         };
         await report(url + "api/report", "{\"ok\":true,\"code\":200}");

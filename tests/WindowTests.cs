@@ -16,12 +16,7 @@ using Xunit;
 
 namespace PdfWeb.Tests {
   public class WindowTests {
-    // The test host is not GabyeounPDF.exe: WebFolder is pointed at the page copied beside the tests.
-    static WindowTests() {
-      var _ = WebFolder.Dir;
-      typeof(WebFolder).GetField("dir", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "web"));
-      Wm();
-    }
+    static WindowTests() { Wm(); }
 
     // Xvfb has no window manager, so nothing minimizes or restores a window. This one does only that:
     // an iconify request (WM_CHANGE_STATE) sets _NET_WM_STATE_HIDDEN on the window, an activation
@@ -56,8 +51,7 @@ namespace PdfWeb.Tests {
     static string Doc(string name, string text) {
       var p = Path.Combine(Ui.Dir("win"), name); File.WriteAllText(p, text); return p;
     }
-    static CoreWebView2 Core(AppForm f) { return f.Controls.OfType<WebView2>().First().CoreWebView2; }
-    static async Task<string> Js(AppForm f, string js) { return await Core(f).ExecuteScriptAsync(js); }
+    static async Task<string> Js(AppForm f, string js) { return await Ui.Core(f).ExecuteScriptAsync(js); }
 
     // Waits until a page expression gives want (as JSON).
     static async Task Expect(AppForm f, string js, string want) {
@@ -169,12 +163,12 @@ namespace PdfWeb.Tests {
         try {
           await Js(f, "PDFWEB_LITE.openPath(" + Json(b) + ")");
           await Shows(f, b);
-          var old = Core(f);
+          var old = Ui.Core(f);
           var dir = Path.Combine(Info.DataDir, "WebView2");
           var pid = ProgramTests.Pid(c => c.Contains("--user-data-dir=" + dir + " ") && !c.Contains("--type="));
           Assert.NotEqual(0, pid);
           Process.GetProcessById(pid).Kill();
-          await Ui.Until(() => Core(f) != null && Core(f) != old && f.Cur.PageReady, 60, "rebuilt");
+          await Ui.Until(() => Ui.Core(f) != null && Ui.Core(f) != old && f.Cur.PageReady, 60, "rebuilt");
           await Shows(f, b);
         } finally { await Shut(f); }
       });
