@@ -46,13 +46,17 @@ namespace PdfWeb.Tests {
       Assert.Equal(want, got);
     }
 
+    // The page shows the first launch file (the one Bridge keeps as LastFile): a PDF, drawn by pdfjs-dist into a canvas.
     [Fact]
     public void LaunchFilesReachThePage() {
       var d = Ui.Dir("launch");
-      string pdf = Doc(d, "a.pdf", "%PDF-1.4"), notes = Doc(d, "notes.txt", "첫 줄\n둘째 줄");
+      string pdf = Ui.Pdf(Path.Combine(d, "a.pdf"), "Hello"), notes = Doc(d, "notes.txt", "첫 줄\n둘째 줄");
       With(new[] { pdf, notes }, async f => {
-        await Expect(f, "$('text').value", "첫 줄\n둘째 줄");
-        await Expect(f, "recent().slice(0,2).join('|')", notes + "|" + pdf);
+        await Expect(f, "[...document.querySelectorAll('#pages canvas')].filter(c => c.getContext('2d')" +
+          ".getImageData(0, 0, c.width, c.height).data.some((v, i) => i % 4 < 3 && v < 100)).length", 1);
+        Assert.Equal(pdf, f.Cur.LastFile);
+        await Expect(f, "document.title + '|' + $('text').hidden", "a.pdf|true");
+        await Expect(f, "recent().slice(0,2).join('|')", pdf + "|" + notes);
       });
     }
 
@@ -60,7 +64,7 @@ namespace PdfWeb.Tests {
     public void TitleIconAndThemeReachTheForm() {
       var d = Ui.Dir("title");
       With(new[] { Doc(d, "a.pdf", "%PDF-1.4"), Doc(d, "notes.txt", "x") }, async f => {
-        await Ui.Until(() => f.Text == "notes.txt - 가벼운 PDF", 30, "caption from the page");
+        await Ui.Until(() => f.Text == "a.pdf - 가벼운 PDF", 30, "caption from the page");
         await Ui.Core(f).ExecuteScriptAsync("document.title='새 제목'");
         await Ui.Until(() => f.Text == "새 제목 - 가벼운 PDF", 30, "caption follows");
         Assert.Equal(ColorTranslator.FromHtml("#eef1f6").ToArgb(), f.BackColor.ToArgb());

@@ -101,10 +101,12 @@ namespace PdfWeb.Tests {
     public void SelfTestWritesItsReportAndScreenshots() {
       var h = Ui.Dir("self");
       string pdf = Path.Combine(h, "a.pdf"), outDir = Path.Combine(h, "out");
-      File.WriteAllText(pdf, "%PDF-1.4");
+      Ui.Pdf(pdf, "Hello");
       Assert.Equal(0, Viewer("--selftest \"" + pdf + "\" \"" + outDir + "\"", h, h, 300));
-      // The page's download landed in OUTDIR; the tools of the real web app are absent.
-      Assert.Contains("save: PDF웹 시험", File.ReadAllText(Path.Combine(outDir, "selftest.txt")));
+      // The PDF was drawn and the page's download landed in OUTDIR; the tools of the real web app are absent.
+      var log = File.ReadAllText(Path.Combine(outDir, "selftest.txt"));
+      Assert.Contains("open: \"canvas 1 / a.pdf\"", log);
+      Assert.Contains("save: PDF웹 시험", log);
       Assert.True(File.Exists(Path.Combine(outDir, "open.png")));
       Assert.True(Directory.Exists(Path.Combine(h, "GabyeounPDF-test/WebView2")));
     }

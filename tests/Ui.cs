@@ -74,6 +74,25 @@ namespace PdfWeb.Tests {
       return d;
     }
 
+    // Writes a one-page PDF that shows one line of text (Helvetica), with a correct cross-reference table.
+    public static string Pdf(string path, string line) {
+      var text = "BT /F1 24 Tf 20 40 Td (" + line + ") Tj ET";
+      var objs = new[] {
+        "<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+        "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 300 100] /Contents 4 0 R /Resources << /Font << /F1 5 0 R >> >> >>",
+        "<< /Length " + text.Length + " >>\nstream\n" + text + "\nendstream", "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>" };
+      var pdf = new System.Text.StringBuilder("%PDF-1.4\n");
+      var xref = "xref\n0 6\n0000000000 65535 f \n";
+      for (int i = 0; i < objs.Length; i++) {
+        xref += pdf.Length.ToString("D10") + " 00000 n \n";
+        pdf.Append(i + 1).Append(" 0 obj\n").Append(objs[i]).Append("\nendobj\n");
+      }
+      var start = pdf.Length;
+      pdf.Append(xref).Append("trailer\n<< /Size 6 /Root 1 0 R >>\nstartxref\n").Append(start).Append("\n%%EOF\n");
+      File.WriteAllText(path, pdf.ToString());
+      return path;
+    }
+
     // Runs a built program under Mono with its per-user folders in home; returns the exit code.
     public static int Exec(string exe, string args, string home, int sec = 120) {
       var psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + args) { UseShellExecute = false };

@@ -102,9 +102,10 @@ namespace PdfWeb.Tests {
           // The held file follows the document the page opened last.
           await Js(f, "PDFWEB_LITE.openPath(" + Json(b) + ")");
           await Ui.Until(() => SameFile.Raise(b), 10, "holds b");
-          Assert.False(SameFile.Raise(a));
+          // Under Mono a released event can still be opened for some milliseconds: wait for it to go.
+          await Ui.Until(() => !SameFile.Raise(a), 10, "a released");
         } finally { await Shut(f); }
-        Assert.False(SameFile.Raise(b));
+        await Ui.Until(() => !SameFile.Raise(b), 10, "b released");
       });
     }
 
