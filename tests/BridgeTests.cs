@@ -18,7 +18,6 @@ namespace PdfWeb.Tests {
     // Starts a Bridge on files over web (a folder, or null for a missing one) and runs body on its page.
     static void With(string web, List<string> files, Func<CoreWebView2, Bridge, Task> body) {
       var dir = typeof(WebFolder).GetField("dir", BindingFlags.NonPublic | BindingFlags.Static);
-      var _ = WebFolder.Dir; var was = dir.GetValue(null);
       Ui.Run(async () => {
         var form = new Form();
         CoreWebView2Controller ctl = null;
@@ -31,7 +30,7 @@ namespace PdfWeb.Tests {
           await b.Start(false);
           if (web != null) await Ui.Until(() => ready, 60, "page ready");
           await body(ctl.CoreWebView2, b);
-        } finally { dir.SetValue(null, was); if (ctl != null) ctl.Close(); form.Dispose(); }
+        } finally { Ui.WebBesideTests(); if (ctl != null) ctl.Close(); form.Dispose(); }
       });
     }
 
