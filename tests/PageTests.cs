@@ -124,8 +124,11 @@ namespace PdfWeb.Tests {
     [Fact]
     public void OpenPathOpensOrFails() {
       var d = Ui.Dir("path");
-      string p = Doc(d, "p.txt", "경로"), missing = Path.Combine(d, "없음.txt");
+      string p = Doc(d, "p.txt", "경로"), other = Doc(d, "q.txt", "열지 않음"), missing = Path.Combine(d, "없음.txt");
+      With(new[] { p }, f => Expect(f, "$('text').value", "경로"));   // an earlier window showed p: it may come back by path
       With(new string[0], async f => {
+        await Ui.Core(f).ExecuteScriptAsync("PDFWEB_LITE.openPath(" + new JavaScriptSerializer().Serialize(other) + ")");
+        await Expect(f, "$('status').textContent", "열 수 없습니다: " + other);   // never handed to a page
         await Ui.Core(f).ExecuteScriptAsync("PDFWEB_LITE.openPath(" + new JavaScriptSerializer().Serialize(p) + ")");
         await Expect(f, "$('text').value", "경로");
         await Ui.Core(f).ExecuteScriptAsync("PDFWEB_LITE.openPath(" + new JavaScriptSerializer().Serialize(missing) + ")");

@@ -184,6 +184,9 @@ namespace PdfWeb.Tests {
       Manifest("1.0", null, "2.1", "1.0", Entry("w.zip", zip, -1, new string('0', 64)));
       Assert.Equal("화면 묶음 SHA-256 다름", Updater.Check());
       Assert.Empty(Directory.GetFiles(Upd("")));
+      // A verified installer is not offered on its own when its bundle fails.
+      Manifest("2.0", Entry("s.exe", new byte[] { 1, 2, 3 }), "2.1", "2.0", Entry("w.zip", zip, -1, new string('0', 64)));
+      Assert.Equal("화면 묶음 SHA-256 다름", Updater.Check());
       Assert.Null(Updater.ReadyVersion);
       Install();
       Updater.ApplyOnExit();

@@ -67,6 +67,11 @@ namespace PdfWeb.Tests {
       await Shows(f, file);
       return f;
     }
+    // The page opens file through its open button (the host's pick).
+    static Task Pick(AppForm f, string file) {
+      f.Cur.AutoPick = (accept, multi) => new[] { file };
+      return Js(f, "$('open').click()");
+    }
     static async Task Shut(AppForm f) {
       if (f.IsDisposed) return;
       try { await Js(f, "window.__liteDoc=null"); } catch { }
@@ -98,7 +103,7 @@ namespace PdfWeb.Tests {
           Assert.True(SameFile.Raise(a.ToUpperInvariant()));   // paths compare without case
           await Ui.Until(() => f.WindowState == FormWindowState.Normal, 10, "restored");
           // The held file follows the document the page opened last.
-          await Js(f, "PDFWEB_LITE.openPath(" + Json(b) + ")");
+          await Pick(f, b);
           await Ui.Until(() => SameFile.Raise(b), 10, "holds b");
           // Under Mono a released event can still be opened for some milliseconds: wait for it to go.
           await Ui.Until(() => !SameFile.Raise(a), 10, "a released");
@@ -160,7 +165,7 @@ namespace PdfWeb.Tests {
       Ui.Run(async () => {
         var f = await Open(a);
         try {
-          await Js(f, "PDFWEB_LITE.openPath(" + Json(b) + ")");
+          await Pick(f, b);
           await Shows(f, b);
           var old = Ui.Core(f);
           var dir = Path.Combine(Info.DataDir, "WebView2");

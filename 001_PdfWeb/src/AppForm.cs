@@ -290,11 +290,11 @@ namespace PdfWeb {
                 // 업데이트로 다시 시작할 때는 다시 열 파일이나 화면 임시 저장을 남긴다
                 if (Updater.Relaunching) {
                     string sc = null;
-                    string uz = "0";
+                    string uz = draft ? "1" : "0";
                     string draftKey = "";
                     try { sc = await DocPath(core); } catch {}
-                    // 다시 열 파일이 없으면 화면 상태를 떠서 그 키를 남긴다
-                    if (sc == null) {
+                    // 다시 열 파일이 없으면 화면 상태를 떠서 그 키를 남긴다(버리기를 골랐으면 남기지 않는다)
+                    if (sc == null && !draft) {
                         try {
                             // The snapshot key comes back JSON-quoted. A "-" marks no key or a
                             // failure, and an empty string means still pending.
@@ -309,7 +309,7 @@ namespace PdfWeb {
                         // uz "3" records that this window's snapshot key was remembered.
                         if (draftKey.Length > 0) { Updater.Remember("draft:" + draftKey); uz = "3"; }
                     }
-                    if (draftKey.Length == 0) {
+                    if (draftKey.Length == 0 && !draft) {
                         try {
                             // __sd goes from 0 to 1 when nothing was saved and to 2 when a draft
                             // was saved. uz takes that raw value, and "0" after 10 s means no

@@ -210,6 +210,7 @@ namespace PdfWeb {
       // Always a fresh token, so two opens of the same file stay distinct.
       var tok = Guid.NewGuid().ToString("N");
       tokens[tok] = path;
+      if (!Handed(path)) try { Directory.CreateDirectory(Info.DataDir); File.AppendAllText(HandedFile, path + "\r\n", Encoding.UTF8); } catch { }
       var fi = new FileInfo(path);
       long mtime = (long)(fi.LastWriteTimeUtc - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
       return new Dictionary<string, object> {
@@ -219,6 +220,13 @@ namespace PdfWeb {
         { "mtime", mtime },
         { "path", path },
       };
+    }
+
+    // Every path handed to the page, kept in the data folder: openPath reopens only these, so a
+    // recent list still works after a restart.
+    static string HandedFile { get { return Path.Combine(Info.DataDir, "handed-files.txt"); } }
+    static bool Handed(string path) {
+      try { return Array.IndexOf(File.ReadAllLines(HandedFile, Encoding.UTF8), path) >= 0; } catch { return false; }
     }
 
     void Post(string type, IEnumerable<string> paths, object id = null) {
@@ -348,11 +356,11 @@ namespace PdfWeb {
           break;
         }
         case "openPath": {
-          // The page asks for a known path.  Open exactly that file — never
-          // silently substitute the last document.
+          // The page asks for a path this program handed it before.  Open exactly
+          // that file — never silently substitute the last document.
           object pth; m.TryGetValue("path", out pth);
           string p = pth as string ?? "";
-          if (p.Length > 0 && File.Exists(p)) { LastFile = p; OpenFiles(new[] { p }); }
+          if (p.Length > 0 && File.Exists(p) && Handed(p)) { LastFile = p; OpenFiles(new[] { p }); }
           else PostJson(new Dictionary<string, object> { { "t", "openFail" }, { "path", p } });
           break;
         }

@@ -190,12 +190,12 @@ namespace PdfWeb
                 // everything else in the folder, such as leftover .part files and older versions.
                 Directory.CreateDirectory(Dir);
                 var keep = new List<string>();
-                string got = "";
+                string got = "", setup = null;
                 if (exeNew)
                 {
                     string path = Fetch(w, m, "GabyeounPDF-" + exeVer + "-Setup.exe");
                     if (path == null) return "설치 파일 " + fetchErr;
-                    ready = path; keep.Add(path);
+                    setup = path; keep.Add(path);
                     got += "설치 파일 " + exeVer + " ";
                 }
                 if (webNew)
@@ -210,6 +210,7 @@ namespace PdfWeb
                 foreach (string p in Directory.GetFiles(Dir)) if (!keep.Contains(p)) { try { File.Delete(p); } catch { } }
                 // Set only after every needed download succeeded. Recheck compares this value to
                 // notice a new release.
+                ready = setup;
                 ReadyVersion = verText;
                 return "받음 " + got.Trim();
             }
@@ -534,7 +535,9 @@ namespace PdfWeb
             {
                 if (dryrun != null)
                     File.AppendAllText(dryrun, (haveWeb ? "화면 묶음: " + (packed != null ? "풂 " + readyWebVersion : "실패") + "\n" : "") + "실행: " + Path.GetFileName(ready) + " --update --run\n다시 열 문서: " + string.Join(" | ", reopen.ToArray()) + "\n", Encoding.UTF8);
-                else { try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(ready, "--update --run") { UseShellExecute = false, CreateNoWindow = true }); } catch { } }
+                else { try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(ready, "--update --run") { UseShellExecute = false, CreateNoWindow = true }); }
+                    // The windows are already closed: without an installer, relaunch so the documents reopen.
+                    catch (Exception ex) { Log("설치 파일 실행 실패: " + ex.Message); try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Application.ExecutablePath, "--relaunch") { UseShellExecute = false }); } catch { } } }
             }
             else
             {

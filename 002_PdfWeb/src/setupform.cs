@@ -10,7 +10,7 @@ using System.Windows.Forms;
 
 namespace PdfWeb {
     internal class SetupForm : UiDialog {
-        readonly CheckBox desktop = new CheckBox { Text = "바탕화면에 바로 가기 만들기", Checked = true, AutoSize = true, Font = Info.UiFont(10.5f), ForeColor = Ink };
+        readonly CheckBox desktop = new CheckBox { Text = "바탕화면에 바로 가기 만들기", Checked = true, AutoSize = true, ForeColor = Ink };
         readonly UiProgress progress = new UiProgress { Visible = false };
         readonly Label status = Text("", true);
         readonly UiButton cancel = new UiButton("취소", false);

@@ -11,7 +11,6 @@ namespace PdfWeb {
     internal class UiButton : Button {
         public UiButton(string text, bool primary) {
             Text = text;
-            Font = Info.UiFont(10.5f);
             FlatStyle = FlatStyle.Flat;
             UseMnemonic = false;
             Cursor = Cursors.Hand;

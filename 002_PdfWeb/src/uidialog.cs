@@ -58,6 +58,8 @@ namespace PdfWeb {
             title = new Label { Text = heading, AutoSize = true, ForeColor = Ink, Font = new Font("Malgun Gothic", 13.5f, FontStyle.Bold), UseMnemonic = false };
             Controls.Add(title);
             Controls.Add(rule);
+            // Disposing a control leaves its font alone: free the dialog's own and its text labels'.
+            Disposed += delegate { title.Font.Dispose(); Font.Dispose(); foreach (Control c in content) if (c is Label) c.Font.Dispose(); };
         }
 
         /// <summary>내용을 넣고 보조(왼쪽)·오른쪽 단추들을 둔 뒤 모양을 맞춘다.</summary>
