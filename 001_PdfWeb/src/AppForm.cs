@@ -73,7 +73,7 @@ namespace PdfWeb {
         public AppForm(List<string> files, CoreWebView2Environment env, CoreWebView2NewWindowRequestedEventArgs popup, CoreWebView2Deferral deferral) {
             this.files = files; open++;
             FormClosed += delegate { if (--open <= 0) Context.ExitThread(); };
-            Text = files.Count > 0 ? Path.GetFileName(files[0]) + " - 가벼운 PDF" : "가벼운 PDF";
+            Text = files.Count > 0 ? Path.GetFileName(files[0]) + " - " + Info.AppName : Info.AppName;
             // 창 아이콘 - 실행 파일에 넣어 둔 아이콘을 쓴다.
             try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch {}
             var a = Screen.PrimaryScreen.WorkingArea;
@@ -229,7 +229,7 @@ namespace PdfWeb {
             await view.EnsureCoreWebView2Async(env);
             cur = new Bridge(view.CoreWebView2, env, this, open ?? files);
             cur.UpdDraft = UpdDraft; UpdDraft = null;
-            cur.TitleChanged += n => { this.Text = n + " - 가벼운 PDF"; };
+            cur.TitleChanged += n => { this.Text = n + " - " + Info.AppName; };
             // 화면이 그린 창 아이콘(PNG 데이터 URL)과 바탕색을 창에도 입힌다
             cur.IconsChanged += d => { object u; if (d.TryGetValue("32", out u) || d.TryGetValue("16", out u)) try { var s = (string)u; using (var b = new Bitmap(new MemoryStream(Convert.FromBase64String(s.Substring(s.IndexOf(',') + 1))))) Icon = Icon.FromHandle(b.GetHicon()); } catch {} };
             cur.ThemeChanged += (bg, fg) => { try { BackColor = ColorTranslator.FromHtml(bg); view.DefaultBackgroundColor = BackColor; } catch {} };
@@ -259,7 +259,7 @@ namespace PdfWeb {
                     // The JSON string quotes are trimmed, and an empty name falls back to a
                     // generic label.
                     var who = nm.Trim('"'); if (string.IsNullOrEmpty(who)) who = "이 문서";
-                    var ans = UiDialog.AskSave(this, "가벼운 PDF", "'" + who + "'에 바뀐 내용을 저장할까요?");
+                    var ans = UiDialog.AskSave(this, Info.AppName, "'" + who + "'에 바뀐 내용을 저장할까요?");
                     if (ans == DialogResult.Cancel) return;
                     draft = (ans == DialogResult.No);
                     if (ans == DialogResult.Yes) {

@@ -24,7 +24,7 @@ namespace PdfWeb {
     // at file.pdfweb.example.  PDFWEB_URL overrides it, e.g. for tests.
     public static string StartUrl {
       get { return Environment.GetEnvironmentVariable("PDFWEB_URL")
-                   ?? "https://app.pdf.example/index.html"; } }
+                   ?? Info.Site; } }
     public static bool TestMode;     // hidden verification switch
 
     // token -> real path.  One token per open, so the URL never exposes the
@@ -68,7 +68,7 @@ namespace PdfWeb {
         // changes / GPU resets).
         "--disable-features=CalculateNativeWinOcclusion");
       return CoreWebView2Environment.CreateAsync(
-        null, TestMode ? Path.Combine(Path.GetTempPath(), "GabyeounPDF-test", "WebView2") : Path.Combine(Info.DataDir, "WebView2"), o);
+        null, TestMode ? Path.Combine(Path.GetTempPath(), Info.Key + "-test", "WebView2") : Path.Combine(Info.DataDir, "WebView2"), o);
     }
 
     public async Task Start(bool devTools, bool navigate = true) {
@@ -92,7 +92,7 @@ namespace PdfWeb {
       // Startup settings for the page: app name, font base, whether files were
       // passed on launch, and the update state.
       await core.AddScriptToExecuteOnDocumentCreatedAsync(
-        "window.PDFWEB_LITE={name:" + json.Serialize("가벼운 PDF") +
+        "window.PDFWEB_LITE={name:" + json.Serialize(Info.AppName) +
         ",fonts:'https://file.pdfweb.example/__fonts/'" +
         ",launched:" + (launchFiles.Count > 0 ? "true" : "false") +
         ",afterUpdate:" + (afterUpdate ? "true" : "false") +
@@ -277,7 +277,7 @@ namespace PdfWeb {
               using (var ws = new WebClient()) {
                 ws.Encoding = Encoding.UTF8;
                 ws.Headers[HttpRequestHeader.ContentType] = "application/json";
-                ws.Headers[HttpRequestHeader.UserAgent] = "GabyeounPDF/" + WebFolder.Version;
+                ws.Headers[HttpRequestHeader.UserAgent] = Info.Key + "/" + WebFolder.Version;
                 ws.UploadString(
                   Environment.GetEnvironmentVariable("GABYEOUN_REPORT_URL")
                     ?? "https://site.pdfweb.example/api/report",

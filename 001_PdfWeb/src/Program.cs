@@ -200,7 +200,7 @@ namespace PdfWeb
             }
 
             // '프로그램 선택 창'이 긴 글귀 대신 이름과 설명을 보일 때 쓰는 등록
-            using (var app = cu.CreateSubKey(@"Software\Classes\Applications\" + Info.ExeName))
+            using (var app = cu.CreateSubKey(Classes + @"Applications\" + Info.ExeName))
             {
                 app.SetValue("FriendlyAppName", Info.AppName);
                 using (var st = app.CreateSubKey("SupportedTypes"))
@@ -257,7 +257,7 @@ namespace PdfWeb
         {
             if (!quiet && !UiDialog.Ask(null,
                 Info.AppName + Info.Eul + " 지울까요?",
-                "PDF 파일은 지워지지 않습니다.", "지우기", "취소")) return 1;
+                Info.Doc + " 파일은 지워지지 않습니다.", "지우기", "취소")) return 1;
 
             var cu = Microsoft.Win32.Registry.CurrentUser;
             // Each delete passes false for throwing on a missing key, so uninstalling twice or

@@ -28,7 +28,7 @@ namespace PdfWeb
             {
                 byte[] h = sha.ComputeHash(Encoding.UTF8.GetBytes(full.ToLowerInvariant()));
                 // The 20 hash bytes become 40 hex digits once the dashes are removed.
-                return "Local\\GabyeounPDF-file-" + BitConverter.ToString(h).Replace("-", "");
+                return "Local\\" + Info.Key + "-file-" + BitConverter.ToString(h).Replace("-", "");
             }
         }
 

@@ -65,7 +65,7 @@ namespace PdfWeb
             get
             {
                 return Environment.GetEnvironmentVariable("GABYEOUN_UPDATE_URL")
-                    ?? "https://downloads.example/download/" + "GabyeounPDF".ToLowerInvariant() + "/latest.json";
+                    ?? "https://downloads.example/download/" + Info.Key.ToLowerInvariant() + "/latest.json";
             }
         }
 
@@ -156,7 +156,7 @@ namespace PdfWeb
             using (WebClient w = new WebClient())
             {
                 w.Encoding = Encoding.UTF8;
-                w.Headers[HttpRequestHeader.UserAgent] = "GabyeounPDF/" + WebFolder.Version;
+                w.Headers[HttpRequestHeader.UserAgent] = Info.Key + "/" + WebFolder.Version;
                 w.Headers[HttpRequestHeader.CacheControl] = "no-cache";
                 string body = w.DownloadString(ManifestUrl + "?v=" + WebFolder.Version);
                 var m = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(body);
@@ -168,13 +168,13 @@ namespace PdfWeb
                 // A web entry without minExe accepts any executable ("0.0"). With no web entry at
                 // all, webNew is false anyway.
                 string minExe = web != null && web.TryGetValue("minExe", out object m1) ? (m1 as string ?? "0.0") : "99999.0";
-                bool exeNew = WebFolder.Newer(exeVer, "1.26.1211.1016");
+                bool exeNew = WebFolder.Newer(exeVer, Info.Version);
                 // The bundle must be newer than the interface now loaded, and its minimum
                 // executable must not be above the executable that will run: the new installer's
                 // version when there is one, otherwise the built-in one. Alongside a new
                 // installer, it must also be newer than that installer. Example: installer 1.27
                 // with web 1.27 gives webNew false.
-                bool webNew = web != null && WebFolder.Newer(webVer, before) && !WebFolder.Newer(minExe, exeNew ? exeVer : "1.26.1211.1016") && (!exeNew || WebFolder.Newer(webVer, exeVer));
+                bool webNew = web != null && WebFolder.Newer(webVer, before) && !WebFolder.Newer(minExe, exeNew ? exeVer : Info.Version) && (!exeNew || WebFolder.Newer(webVer, exeVer));
                 if (!exeNew && !webNew) return "최신 " + before;
                 // verText becomes the higher of the two new versions, and it is what gets
                 // announced and compared against the skip file.
@@ -193,14 +193,14 @@ namespace PdfWeb
                 string got = "", setup = null;
                 if (exeNew)
                 {
-                    string path = Fetch(w, m, "GabyeounPDF-" + exeVer + "-Setup.exe");
+                    string path = Fetch(w, m, Info.Key + "-" + exeVer + "-Setup.exe");
                     if (path == null) return "설치 파일 " + fetchErr;
                     setup = path; keep.Add(path);
                     got += "설치 파일 " + exeVer + " ";
                 }
                 if (webNew)
                 {
-                    string path = Fetch(w, web, "GabyeounPDF-web-" + webVer + ".zip");
+                    string path = Fetch(w, web, Info.Key + "-web-" + webVer + ".zip");
                     if (path == null) return "화면 묶음 " + fetchErr;
                     readyWeb = path; readyWebVersion = webVer; keep.Add(path);
                     got += "화면 묶음 " + webVer;
@@ -300,7 +300,7 @@ namespace PdfWeb
         /// <summary>
         /// The Local\ prefix limits the event name to the current session.
         /// </summary>
-        private static string SignalName(int pid) { return @"Local\GabyeounPDF-update-now-" + pid; }
+        private static string SignalName(int pid) { return @"Local\" + Info.Key + "-update-now-" + pid; }
 
         /// <summary>
         /// 같은 PC에서 같이 연 다른 창이 설치를 시작하면 알림을 받아 이 창도 닫는다.
@@ -329,7 +329,7 @@ namespace PdfWeb
             // because it is in test mode or updates are off, OpenExisting throws and that process
             // is skipped.
             foreach (System.Diagnostics.Process p in System.Diagnostics.Process.GetProcessesByName(
-                System.IO.Path.GetFileNameWithoutExtension("GabyeounPDF.exe")))
+                System.IO.Path.GetFileNameWithoutExtension(Info.ExeName)))
             {
                 if (p.Id == me) continue;
                 try { using (var e = System.Threading.EventWaitHandle.OpenExisting(SignalName(p.Id))) e.Set();
@@ -545,7 +545,7 @@ namespace PdfWeb
                 string mode = packed != null ? " --after-update" : " --relaunch";
                 // Without a new installer, a successful unpack relaunches with --after-update, and
                 // a failed one with --relaunch.
-                if (dryrun != null) File.AppendAllText(dryrun, "화면 묶음: " + (packed != null ? "풂 " + readyWebVersion : "실패") + "\n다시 켬: GabyeounPDF.exe " + mode.Trim() + "\n다시 열 문서: " + string.Join(" | ", reopen.ToArray()) + "\n", Encoding.UTF8);
+                if (dryrun != null) File.AppendAllText(dryrun, "화면 묶음: " + (packed != null ? "풂 " + readyWebVersion : "실패") + "\n다시 켬: " + Info.ExeName + " " + mode.Trim() + "\n다시 열 문서: " + string.Join(" | ", reopen.ToArray()) + "\n", Encoding.UTF8);
                 else
                 {
                     try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Application.ExecutablePath, mode.Trim()) { UseShellExecute = false }); } catch { }

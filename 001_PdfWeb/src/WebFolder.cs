@@ -73,7 +73,7 @@ namespace PdfWeb
         {
             if (dir != null) return;
             dir = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "web"); // exe 옆(처음 묶음)
-            ver = "1.26.1211.1016"; date = "2026.12.11";
+            ver = Info.Version; date = Info.Date;
             string[] b = Read(dir);
             if (b != null && b[0].Length > 0) { ver = b[0]; if (b[1].Length > 0) date = b[1]; }
             if (Bridge.TestMode && Environment.GetEnvironmentVariable("GABYEOUN_UPDATE_TESTDIR") == null) return; // 화면 되돌림 확인은 처음 묶음만
@@ -91,7 +91,7 @@ namespace PdfWeb
                     if (d.EndsWith(".part") || r == null || r[0].Length == 0) continue;
                     if (!File.Exists(Path.Combine(d, "ok.txt"))) continue;   // 다 풀리지 않았으면 쓰지 않는다
                     // 요구하는 exe 버전이 지금 exe 보다 높으면 쓰지 않는다.
-                    if (!Newer(r[2].Length > 0 ? r[2] : "0.0", "1.26.1211.1016") && Newer(r[0], ver)) { dir = d; ver = r[0]; if (r[1].Length > 0) date = r[1]; }
+                    if (!Newer(r[2].Length > 0 ? r[2] : "0.0", Info.Version) && Newer(r[0], ver)) { dir = d; ver = r[0]; if (r[1].Length > 0) date = r[1]; }
                 }
 
                 // 지는 폴더는 지운다.

@@ -29,7 +29,7 @@ namespace PdfWeb {
         public const string Short = "PDF 보기·편집·변환";
         public const string ExtText = "";
         public const string ExeName = "GabyeounPDF.exe";         // 설치되는 실행 파일 이름
-        public const string ProgId = "GabyeounPDF.Document";     // 파일 종류 묶음 이름
+        public const string ProgId = Key + ".Document";     // 파일 종류 묶음 이름
         /// <summary>
         /// ProgOf(".pdf") returns "GabyeounPDF.pdf": the dot is kept, so each extension gets its
         /// own class name.

@@ -41,7 +41,7 @@ namespace PdfWeb {
         /// The last segment equals Info.Key; Register writes this key and Uninstall deletes the
         /// same one.
         /// </summary>
-        const string Uninst = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\GabyeounPDF";
+        const string Uninst = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + Info.Key;
 
         [DllImport("shell32.dll")]
         static extern void SHChangeNotify(int eventId, int flags, IntPtr item1, IntPtr item2);
@@ -111,7 +111,7 @@ namespace PdfWeb {
                 }
             }
             // ③ 등록 정보·앱 목록
-            using (RegistryKey reg = cu.CreateSubKey(@"Software\Classes\Applications\" + Info.ExeName)) {
+            using (RegistryKey reg = cu.CreateSubKey(Classes + @"Applications\" + Info.ExeName)) {
                 reg.SetValue("FriendlyAppName", Info.AppName);
                 using (RegistryKey st = reg.CreateSubKey("SupportedTypes")) foreach (string e in Info.Exts) st.SetValue(e, "");
                 using (RegistryKey shc = reg.CreateSubKey(@"shell\open\command")) shc.SetValue("", cmd);
@@ -157,13 +157,13 @@ namespace PdfWeb {
         public static int Uninstall(bool quiet) {
             // Returns 1 when the user declines, before anything is removed. Quiet mode skips both
             // dialogs.
-            if (!quiet && !UiDialog.Ask(null, Info.AppName + "를 지울까요?", Info.Doc + " 파일은 지워지지 않습니다.", "지우기", "취소")) return 1;
+            if (!quiet && !UiDialog.Ask(null, Info.AppName + Info.Eul + " 지울까요?", Info.Doc + " 파일은 지워지지 않습니다.", "지우기", "취소")) return 1;
 
             RegistryKey cu = Registry.CurrentUser;
             // Passing false makes each delete do nothing for keys that are already gone, so
             // uninstall can run again after a partial removal.
-            cu.DeleteSubKeyTree(@"Software\Classes\" + Info.ProgId, false);
-            cu.DeleteSubKeyTree(@"Software\Classes\Applications\" + Info.ExeName, false);
+            cu.DeleteSubKeyTree(Classes + Info.ProgId, false);
+            cu.DeleteSubKeyTree(Classes + @"Applications\" + Info.ExeName, false);
             cu.DeleteSubKeyTree(@"Software\" + Info.Key, false);
             cu.DeleteSubKeyTree(Uninst, false);
             foreach (string ext in Info.Exts) {
@@ -192,7 +192,7 @@ namespace PdfWeb {
                     "cmd.exe", "/c " + tail)
                     { CreateNoWindow = true, WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden, UseShellExecute = false, WorkingDirectory = Path.GetTempPath() });
             } catch { }
-            if (!quiet) UiDialog.Tell(null, "지웠습니다", Info.AppName + "를 이 컴퓨터에서 지웠습니다.");
+            if (!quiet) UiDialog.Tell(null, "지웠습니다", Info.AppName + Info.Eul + " 이 컴퓨터에서 지웠습니다.");
             return 0;
         }
 
