@@ -253,8 +253,8 @@ namespace PdfWeb {
                 var core = view.CoreWebView2;
                 var draft = false; // 저장하지 않고 버리기로 했는지
                 // 바뀐 내용이 있으면 저장·버리기·취소를 묻는다
-                var named = await core.ExecuteScriptAsync("window.__liteDoc?__liteDoc.isClean():true");
-                if (named == "false") {
+                var clean = await core.ExecuteScriptAsync("window.__liteDoc?__liteDoc.isClean():true");
+                if (clean == "false") {
                     var nm = await core.ExecuteScriptAsync("window.__liteDoc?__liteDoc.name():''");
                     // The JSON string quotes are trimmed, and an empty name falls back to a
                     // generic label.
@@ -289,41 +289,41 @@ namespace PdfWeb {
                 }
                 // 업데이트로 다시 시작할 때는 다시 열 파일이나 화면 임시 저장을 남긴다
                 if (Updater.Relaunching) {
-                    string sc = null;
-                    string uz = draft ? "1" : "0";
+                    string reopenPath = null;
+                    string draftState = draft ? "1" : "0";
                     string draftKey = "";
-                    try { sc = await DocPath(core); } catch {}
+                    try { reopenPath = await DocPath(core); } catch {}
                     // 다시 열 파일이 없으면 화면 상태를 떠서 그 키를 남긴다(버리기를 골랐으면 남기지 않는다)
-                    if (sc == null && !draft) {
+                    if (reopenPath == null && !draft) {
                         try {
                             // The snapshot key comes back JSON-quoted. A "-" marks no key or a
                             // failure, and an empty string means still pending.
                             await core.ExecuteScriptAsync("window.__us='';Promise.resolve(window.__updSnap?window.__updSnap():'').then(k=>window.__us=k||'-',()=>window.__us='-')");
                             for (var i = 0; i < 100; i++) { // 10초까지 끝나기를 기다린다
-                                var uz2 = await core.ExecuteScriptAsync("window.__us||''");
-                                if ((draftKey = uz2.Trim('"')) != "") break;
+                                var snap = await core.ExecuteScriptAsync("window.__us||''");
+                                if ((draftKey = snap.Trim('"')) != "") break;
                                 await System.Threading.Tasks.Task.Delay(100);
                             }
                         } catch {}
                         if (draftKey == "-") draftKey = "";
-                        // uz "3" records that this window's snapshot key was remembered.
-                        if (draftKey.Length > 0) { Updater.Remember("draft:" + draftKey); uz = "3"; }
+                        // draftState "3" records that this window's snapshot key was remembered.
+                        if (draftKey.Length > 0) { Updater.Remember("draft:" + draftKey); draftState = "3"; }
                     }
                     if (draftKey.Length == 0 && !draft) {
                         try {
                             // __sd goes from 0 to 1 when nothing was saved and to 2 when a draft
-                            // was saved. uz takes that raw value, and "0" after 10 s means no
+                            // was saved. draftState takes that raw value, and "0" after 10 s means no
                             // answer.
                             await core.ExecuteScriptAsync("window.__sd=0;Promise.resolve(window.__saveDraftNow?window.__saveDraftNow():null).then(r=>window.__sd=r?2:1,()=>window.__sd=1)");
                             for (var i = 0; i < 100; i++) {
-                                var sd = await core.ExecuteScriptAsync("window.__sd"); if ((uz = sd) != "0") break;
+                                var sd = await core.ExecuteScriptAsync("window.__sd"); if ((draftState = sd) != "0") break;
                                 await System.Threading.Tasks.Task.Delay(100);
                             }
                             await System.Threading.Tasks.Task.Delay(400);
                         } catch {}
                     }
-                    Updater.Remember(sc);
-                    Updater.Log("닫음: 다시 열 파일 " + (sc ?? "없음(마지막 파일 " + (cur != null && cur.LastFile != null ? cur.LastFile : "없음") + ")") + " / 화면 임시 저장 " + (uz == "3" ? "창 몫 " + draftKey : (uz == "2" ? "함" : (uz == "1" ? "없음" : "응답 없음")))); // 진단 기록
+                    Updater.Remember(reopenPath);
+                    Updater.Log("닫음: 다시 열 파일 " + (reopenPath ?? "없음(마지막 파일 " + (cur != null && cur.LastFile != null ? cur.LastFile : "없음") + ")") + " / 화면 임시 저장 " + (draftState == "3" ? "창 몫 " + draftKey : (draftState == "2" ? "함" : (draftState == "1" ? "없음" : "응답 없음")))); // 진단 기록
                 }
                 // Close is queued rather than called directly, so it runs after this handler
                 // returns. closeOk lets that Close pass. Any error also closes.

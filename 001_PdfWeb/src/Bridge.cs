@@ -509,7 +509,7 @@ namespace PdfWeb {
     // The Windows common save dialog (Explorer), via COM.
     [DllImport("shell32.dll", CharSet = CharSet.Unicode, PreserveSig = false)]
     static extern void SHCreateItemFromParsingName([MarshalAs(UnmanagedType.LPWStr)] string path,
-      IntPtr pbc, ref Guid riid, [MarshalAs(UnmanagedType.Interface)] out IShellItemX item);
+      IntPtr pbc, ref Guid riid, [MarshalAs(UnmanagedType.Interface)] out IShellItem item);
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     struct FilterSpec {
@@ -519,32 +519,32 @@ namespace PdfWeb {
 
     [ComImport, Guid("84bccd23-5fde-4cdb-aea4-af64b83d78ab"),
      InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    interface IFileSaveDialogX {
+    interface IFileSaveDialog {
       [PreserveSig] int Show(IntPtr parent);
       void SetFileTypes(uint n, [MarshalAs(UnmanagedType.LPArray)] FilterSpec[] specs);
       void SetFileTypeIndex(uint i); void GetFileTypeIndex(out uint i);
       void Advise(IntPtr sink, out uint cookie); void Unadvise(uint cookie);
       void SetOptions(uint fos); void GetOptions(out uint fos);
-      void SetDefaultFolder(IShellItemX psi); void SetFolder(IShellItemX psi);
-      void GetFolder(out IShellItemX psi); void GetCurrentSelection(out IShellItemX psi);
+      void SetDefaultFolder(IShellItem psi); void SetFolder(IShellItem psi);
+      void GetFolder(out IShellItem psi); void GetCurrentSelection(out IShellItem psi);
       void SetFileName([MarshalAs(UnmanagedType.LPWStr)] string name);
       void GetFileName([MarshalAs(UnmanagedType.LPWStr)] out string name);
       void SetTitle([MarshalAs(UnmanagedType.LPWStr)] string title);
       void SetOkButtonLabel([MarshalAs(UnmanagedType.LPWStr)] string t);
       void SetFileNameLabel([MarshalAs(UnmanagedType.LPWStr)] string t);
-      void GetResult(out IShellItemX psi);
-      void AddPlace(IShellItemX psi, int fdap);
+      void GetResult(out IShellItem psi);
+      void AddPlace(IShellItem psi, int fdap);
       void SetDefaultExtension([MarshalAs(UnmanagedType.LPWStr)] string ext);
     }
 
     [ComImport, Guid("43826d1e-e718-42ee-bc55-a1e261c37bfe"),
      InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    interface IShellItemX {
+    interface IShellItem {
       void BindToHandler(IntPtr pbc, ref Guid bhid, ref Guid riid, out IntPtr ppv);
-      void GetParent(out IShellItemX ppsi);
+      void GetParent(out IShellItem ppsi);
       void GetDisplayName(uint sigdn, out IntPtr name);
       void GetAttributes(uint mask, out uint attrs);
-      void Compare(IShellItemX psi, uint hint, out int order);
+      void Compare(IShellItem psi, uint hint, out int order);
     }
 
     [ComImport, Guid("C0B4E2F3-BA21-4773-8DBA-335EC946EB8B")]
@@ -554,7 +554,7 @@ namespace PdfWeb {
     // surface is unavailable so the caller can fall back to the classic dialog.
     static string ShellSave(IntPtr owner, string title, string folder, string name,
                             string filter, string ext) {
-      var dlg = (IFileSaveDialogX)new FileSaveDialogCo();
+      var dlg = (IFileSaveDialog)new FileSaveDialogCo();
       try {
         var parts = filter.Split('|');
         var specs = new List<FilterSpec>();
@@ -567,8 +567,8 @@ namespace PdfWeb {
         dlg.SetTitle(title);
         if (ext.Length > 1) dlg.SetDefaultExtension(ext.Substring(1));
         if (!string.IsNullOrEmpty(folder) && Directory.Exists(folder)) {
-          var iid = typeof(IShellItemX).GUID;
-          IShellItemX item;
+          var iid = typeof(IShellItem).GUID;
+          IShellItem item;
           SHCreateItemFromParsingName(folder, IntPtr.Zero, ref iid, out item);
           dlg.SetFolder(item);
         }
@@ -576,7 +576,7 @@ namespace PdfWeb {
         int hr = dlg.Show(owner);
         if (hr == unchecked((int)0x800704C7)) return null;   // ERROR_CANCELLED
         if (hr != 0) Marshal.ThrowExceptionForHR(hr);
-        IShellItemX res; dlg.GetResult(out res);
+        IShellItem res; dlg.GetResult(out res);
         IntPtr p;
         res.GetDisplayName(0x80058000u /* SIGDN_FILESYSPATH */, out p);
         try { return Marshal.PtrToStringUni(p); }

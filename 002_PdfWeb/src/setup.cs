@@ -71,9 +71,9 @@ namespace PdfWeb {
             string cmd = "\"" + exe + "\" \"%1\"";
 
             RegistryKey cu = Registry.CurrentUser;
-            const string tn = Info.Doc + " 문서";
+            const string type = Info.Doc + " 문서";
             // fileicons 폴더에 파일 종류별 아이콘이 있으면 그것을, 없으면 프로그램 아이콘을 쓴다.
-            Func<string, string> per = n => {
+            Func<string, string> iconFor = n => {
                 string f = Path.Combine(dir, "fileicons", n + ".ico");
                 return File.Exists(f) ? "\"" + f + "\"" : icon;
             };
@@ -81,8 +81,8 @@ namespace PdfWeb {
             // subkey that names this program for that class.
             Action<string, string> assoc = (id, ic) => {
                 using (RegistryKey k = cu.CreateSubKey(Classes + id)) {
-                    k.SetValue("", tn);
-                    k.SetValue("FriendlyTypeName", tn);
+                    k.SetValue("", type);
+                    k.SetValue("FriendlyTypeName", type);
                     using (RegistryKey di = k.CreateSubKey("DefaultIcon")) di.SetValue("", ic);
                     using (RegistryKey s = k.CreateSubKey(@"shell\open\command")) s.SetValue("", cmd);
                     using (RegistryKey a = k.CreateSubKey("Application")) {
@@ -94,12 +94,12 @@ namespace PdfWeb {
             };
 
             // ① ProgId 하나
-            assoc(Info.ProgId, per("file"));
+            assoc(Info.ProgId, iconFor("file"));
             // ② 파일 종류마다 하나
             foreach (string ext in Info.Exts) {
                 // For ".pdf" this writes class GabyeounPDF.pdf and uses fileicons\pdf.ico when
                 // that file exists.
-                assoc(Info.ProgOf(ext), per(ext.TrimStart('.')));
+                assoc(Info.ProgOf(ext), iconFor(ext.TrimStart('.')));
                 // 옛 등록(ProgId)이 남아 있으면 같이 치운다
                 using (RegistryKey w = cu.CreateSubKey(Classes + ext + @"\OpenWithProgids")) {
                     // Drops the shared ProgId from this extension's Open with list and adds the
@@ -183,13 +183,13 @@ namespace PdfWeb {
             // three times as a pause of about two seconds. Then it removes the exe folder and the
             // update and web folders under Info.DataDir; anything else there, such as
             // update-log.txt, stays.
-            string tail = "ping 127.0.0.1 -n 3 >nul & rmdir /s /q \"" + dir + "\" & rmdir /s /q \"" + Path.Combine(Info.DataDir, "update") + "\" & rmdir /s /q \"" + Path.Combine(Info.DataDir, "web") + "\"";
+            string cmdLine = "ping 127.0.0.1 -n 3 >nul & rmdir /s /q \"" + dir + "\" & rmdir /s /q \"" + Path.Combine(Info.DataDir, "update") + "\" & rmdir /s /q \"" + Path.Combine(Info.DataDir, "web") + "\"";
             try {
                 // The working directory is the temp folder, so cmd itself does not hold a
                 // directory it is removing. If it fails to start, the error is ignored and
                 // uninstall still reports success.
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
-                    "cmd.exe", "/c " + tail)
+                    "cmd.exe", "/c " + cmdLine)
                     { CreateNoWindow = true, WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden, UseShellExecute = false, WorkingDirectory = Path.GetTempPath() });
             } catch { }
             if (!quiet) UiDialog.Tell(null, "지웠습니다", Info.AppName + Info.Eul + " 이 컴퓨터에서 지웠습니다.");
@@ -274,9 +274,9 @@ namespace PdfWeb {
                         string open = "--after-update";
                         // Written by CloseOthers for older copies that had files open, with one
                         // path or draft: entry per line.
-                        string keep = Path.Combine(Info.DataDir, "update-reopen.txt");
+                        string reopenFile = Path.Combine(Info.DataDir, "update-reopen.txt");
                         try {
-                            foreach (string line in File.ReadAllLines(keep, System.Text.Encoding.UTF8)) {
+                            foreach (string line in File.ReadAllLines(reopenFile, System.Text.Encoding.UTF8)) {
                                 string f = line.Trim();
                                 // A line "draft:abc" adds " --draft=abc"; a bare "draft:" is
                                 // dropped by the length check. Plain paths are quoted and kept
@@ -289,7 +289,7 @@ namespace PdfWeb {
                             // Deleted after a successful read so the same files are not reopened
                             // on the next update. A missing list throws into the catch, and open
                             // stays "--after-update".
-                            File.Delete(keep);
+                            File.Delete(reopenFile);
                         } catch { }
                         // Starts the newly installed exe. A launch failure is ignored, and the
                         // update still returns 0.
