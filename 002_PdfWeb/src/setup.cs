@@ -255,11 +255,11 @@ namespace PdfWeb {
                 // Remembers the pids already asked to close, so each running copy gets one request
                 // rather than one every half second.
                 HashSet<int> asked = new HashSet<int>();
-                            // Polls every 500 ms for up to 1200 rounds, about ten minutes. Copies
-                            // get the first seven rounds, about 3.5 seconds, to exit on their own.
-                            // From i = 6 on, CloseOthers asks whichever copies are still running
-                            // to close.
-                            for (int i = 0; i < 1200 && Process.GetProcessesByName(name).Length > 0; i++) {
+                // Polls every 500 ms for up to 1200 rounds, about ten minutes. Copies
+                // get the first seven rounds, about 3.5 seconds, to exit on their own.
+                // From i = 6 on, CloseOthers asks whichever copies are still running
+                // to close.
+                for (int i = 0; i < 1200 && Process.GetProcessesByName(name).Length > 0; i++) {
                     Thread.Sleep(500);
                     if (i >= 6)
                         CloseOthers(name, asked);
@@ -416,8 +416,8 @@ namespace PdfWeb {
                     if (progress != null && (n % 40 == 0 || n == N)) progress(n * 100 / N);
                 }
             }
-                        // Registration happens only after every entry has been written.
-                        Registration.Register(dir, desktop, Info.Version, total / 1024);
+            // Registration happens only after every entry has been written.
+            Registration.Register(dir, desktop, Info.Version, total / 1024);
         }
     }
 }
